@@ -13,9 +13,12 @@ namespace PeterO.NetServer {
             TcpListener listener = new TcpListener(address, port);
             listener.Start();
             try {
+if(!File.Exists("test.mdb")) {
+CreateTest();
+}
 OleDbConnectionStringBuilder oodb=new OleDbConnectionStringBuilder();
 oodb.Add("Provider","Microsoft.Jet.Oledb.4.0");
-oodb.Add("Data Source","Test.mdb");
+oodb.Add("Data Source","test.mdb");
 using(OleDbConnection odb=new OleDbConnection(oodb.ToString())) {
 odb.Open();
 OleDbCommand ocmd=new OleDbCommand("DELETE * FROM online_users",odb);
