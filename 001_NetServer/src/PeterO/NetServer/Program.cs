@@ -103,8 +103,8 @@ ocmd.ExecuteNonQuery();
                     file.XmlResolver = null;
                     file.MoveToContent();
                     if(file.Name == "server" && file.ReadToDescendant("ip")) {
-                        file.ReadElementContentAsString();
-                        if(file.ReadToNextSibling("port")) {
+                        host=file.ReadElementContentAsString();
+                        if(file.Name == "port" || file.ReadToNextSibling("port")) {
                             string data=file.ReadElementContentAsString();
                             port=Int32.Parse(data);
                         }
