@@ -111,7 +111,7 @@ namespace optimizechar {
                 using (Bitmap newBitmap = ShortenCharacter(bitmap)) {
                     // This is relative to the working directory. Main creates the folder first,
                     // and an existing file with the same name is overwritten.
-                    string outputFile = InvariantText.Format("shortchars\\{0}", Path.GetFileName(bitmapFile));
+                    string outputFile = InvariantText.Format("shortchars{0}{1}", Path.DirectorySeparatorChar, Path.GetFileName(bitmapFile));
                     newBitmap.Save(outputFile, System.Drawing.Imaging.ImageFormat.Png);
                 }
             }
