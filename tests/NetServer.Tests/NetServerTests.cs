@@ -104,6 +104,17 @@ namespace PeterO.NetServer.Tests {
             Assert.Equal("<start>id=" + id + "</start>", client.Receive());
         }
 
+        // Alice (id 1) and bob (id 2), both logged in, each having seen the other's start.
+        private Client[] LogInAliceAndBob() {
+            Client alice = this.Register("alice");
+            Client bob = this.Register("bob");
+            LogIn(alice, "alice", 1);
+            Assert.Equal("<start>id=1</start>", bob.Receive());
+            LogIn(bob, "bob", 2);
+            Assert.Equal("<start>id=2</start>", alice.Receive());
+            return new[] { alice, bob };
+        }
+
         [Fact]
         public void StartMakesDatabaseOnceAndEmptiesOnlineUsers() {
             using (Client alice = this.Register("alice")) {
@@ -164,14 +175,13 @@ namespace PeterO.NetServer.Tests {
 
         [Fact]
         public void DataRelay() {
-            using (Client alice = this.Register("alice"))
-            using (Client bob = this.Register("bob")) {
-                alice.Send("<data>msgid=7 recipient=2 data=hello</data>");
-                Assert.Equal("<result>not_connected</result>", alice.Receive());
-                LogIn(alice, "alice", 1);
-                Assert.Equal("<start>id=1</start>", bob.Receive());
-                LogIn(bob, "bob", 2);
-                Assert.Equal("<start>id=2</start>", alice.Receive());
+            using (Client stranger = this.Connect()) {
+                stranger.Send("<data>msgid=7 recipient=2 data=hello</data>");
+                Assert.Equal("<result>not_connected</result>", stranger.Receive());
+            }
+            Client[] clients = this.LogInAliceAndBob();
+            using (Client alice = clients[0])
+            using (Client bob = clients[1]) {
                 alice.Send("<data>msgid=7 recipient=2 data=hello there</data>");
                 Assert.Equal("<data>msgid=7 sender=1 recipient=2 data=hello there</data>", bob.Receive());
                 alice.Send("<data>msgid=8 recipient=3 data=hello</data>");
@@ -181,12 +191,9 @@ namespace PeterO.NetServer.Tests {
 
         [Fact]
         public void AckAndNack() {
-            using (Client alice = this.Register("alice"))
-            using (Client bob = this.Register("bob")) {
-                LogIn(alice, "alice", 1);
-                Assert.Equal("<start>id=1</start>", bob.Receive());
-                LogIn(bob, "bob", 2);
-                Assert.Equal("<start>id=2</start>", alice.Receive());
+            Client[] clients = this.LogInAliceAndBob();
+            using (Client alice = clients[0])
+            using (Client bob = clients[1]) {
                 bob.Send("<result>ack recipient=1 data=7</result>");
                 Assert.Equal("<result>ack sender=2 recipient=1 data=7</result>", alice.Receive());
                 bob.Send("<result>nack recipient=1 data=8</result>");
