@@ -61,8 +61,16 @@ namespace PeterO.NetServer.Tests {
             }
 
             public void Send(string line) {
-                byte[] bytes = Encoding.UTF8.GetBytes(line + "\n");
+                this.Send(Encoding.UTF8.GetBytes(line + "\n"));
+            }
+
+            public void Send(byte[] bytes) {
                 this.tcp.GetStream().Write(bytes, 0, bytes.Length);
+            }
+
+            // Drops the connection with a reset, as a client that fails does.
+            public void Reset() {
+                this.tcp.Client.Close(0);
             }
 
             // The next line that is not empty (Ping), or null once the server has closed.
@@ -184,7 +192,11 @@ namespace PeterO.NetServer.Tests {
             using (Client bob = clients[1]) {
                 alice.Send("<data>msgid=7 recipient=2 data=hello there</data>");
                 Assert.Equal("<data>msgid=7 sender=1 recipient=2 data=hello there</data>", bob.Receive());
+                alice.Send("<data>msgid=9 recipient=2 data={x}</data>");
+                Assert.Equal("<data>msgid=9 sender=1 recipient=2 data={x}</data>", bob.Receive());
                 alice.Send("<data>msgid=8 recipient=3 data=hello</data>");
+                Assert.Equal("<result>missing</result>", alice.Receive());
+                alice.Send("<data>msgid=8 recipient=99999999999 data=hello</data>");
                 Assert.Equal("<result>missing</result>", alice.Receive());
             }
         }
@@ -236,6 +248,23 @@ namespace PeterO.NetServer.Tests {
                 Assert.Null(alice.Receive());
                 Assert.Equal("<close>id=1</close>", bob.Receive());
                 LogIn(bob, "alice", 1);
+            }
+        }
+
+        [Fact]
+        public void ResetOrBadUtf8EndsTheConnectionOnly() {
+            Client[] clients = this.LogInAliceAndBob();
+            using (Client alice = clients[0])
+            using (Client bob = clients[1]) {
+                alice.Send(Encoding.UTF8.GetBytes("<id>"));
+                Thread.Sleep(500);
+                alice.Reset();
+                Assert.Equal("<close>id=1</close>", bob.Receive());
+                bob.Send(new byte[] { 0xFF, 10 });
+                Assert.Null(bob.Receive());
+            }
+            using (Client again = this.Connect()) {
+                LogIn(again, "bob", 2);
             }
         }
     }

@@ -114,7 +114,7 @@ namespace NetServer
 			}
 			foreach(string msg in sendMessages)
 			{
-				SendLine(stream, msg);
+				SendLine(stream, "{0}", msg);
 			}
 		}
 		void OnlineClientStart()
@@ -140,7 +140,7 @@ namespace NetServer
 					int count = 0;
 					try
 					{
-						while(!stream.DataAvailable)
+						while(!stream.DataAvailable && count <= 30000)
 						{
 							Thread.Sleep(10);
 							count++;
@@ -199,7 +199,8 @@ namespace NetServer
 						}
 						else
 						{
-							OnlineClient recipient = clients.Find(int.Parse(match.Groups[2].ToString()));
+							int recipientId;
+							OnlineClient recipient = int.TryParse(match.Groups[2].ToString(), out recipientId) ? clients.Find(recipientId) : null;
 							if(recipient == null || recipient.State != OnlineClientState.LoggedIn)
 							{
 								SendLine(stream, "<result>missing</result>");
@@ -218,7 +219,8 @@ namespace NetServer
 					{
 						if(State == OnlineClientState.LoggedIn)
 						{
-							OnlineClient recipient = clients.Find(int.Parse(match.Groups[1].ToString()));
+							int recipientId;
+							OnlineClient recipient = int.TryParse(match.Groups[1].ToString(), out recipientId) ? clients.Find(recipientId) : null;
 							if(recipient != null)
 							{
 								recipient.PostMessage("<result>ack sender={0} recipient={1} data={2}</result>\n",
@@ -233,7 +235,8 @@ namespace NetServer
 					{
 						if(State == OnlineClientState.LoggedIn)
 						{
-							OnlineClient recipient = clients.Find(int.Parse(match.Groups[1].ToString()));
+							int recipientId;
+							OnlineClient recipient = int.TryParse(match.Groups[1].ToString(), out recipientId) ? clients.Find(recipientId) : null;
 							if(recipient != null)
 							{
 								recipient.PostMessage("<result>nack sender={0} recipient={1} data={2}</result>\n",
@@ -372,9 +375,22 @@ namespace NetServer
 			{
 				Console.WriteLine("Data packet was too big, closing");
 			}
+			catch(IOException)
+			{
+				Console.WriteLine("Already closed [IOException]");
+			}
+			catch(DecoderFallbackException)
+			{
+				Console.WriteLine("Data was not valid UTF-8, closing");
+			}
 			finally
 			{
 				Console.WriteLine("Closing connection {0}", id);
+				if(State == OnlineClientState.LoggedIn && database.QueryHasResults("SELECT id FROM online_users WHERE id=?", id))
+				{
+					database.ExecuteNonQuery("DELETE * FROM online_users WHERE id=?", id);
+					clients.PostMessage("<close>id={0}</close>", id);
+				}
 				Close();
 			}
 		}

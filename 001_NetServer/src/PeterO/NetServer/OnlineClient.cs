@@ -122,7 +122,7 @@ private static readonly int MaxDataSize=60000;
             }
             foreach(string message in messages) {
                 Console.WriteLine(message);
-                SendLine(stream, message);
+                SendLine(stream, "{0}", message);
             }
         }
 
@@ -198,7 +198,9 @@ break;
 if(this.State!=OnlineClientState.LoggedIn) {
 SendLine(this.stream,"<result>not_connected</result>");
 } else {
-OnlineClient cl=this.clients.Find(int.Parse(match.Groups[2].ToString()));
+int recipient;
+OnlineClient cl=int.TryParse(match.Groups[2].ToString(),out recipient) ?
+  this.clients.Find(recipient) : null;
 if(cl==null || cl.State!=OnlineClientState.LoggedIn) {
 SendLine(this.stream,"<result>missing</result>");
 } else {
@@ -212,7 +214,9 @@ match.Groups[1].ToString(),this.id,match.Groups[2].ToString(),
            "<result>ack recipient=(\\d+) data=(.*)<\\/result>");
          if(match.Success) {
 if(this.State==OnlineClientState.LoggedIn) {
-    OnlineClient cl=this.clients.Find(int.Parse(match.Groups[1].ToString()));
+    int recipient;
+    OnlineClient cl=int.TryParse(match.Groups[1].ToString(),out recipient) ?
+      this.clients.Find(recipient) : null;
     if(cl!=null) {
       cl.PostMessage("<result>ack sender={0} recipient={1} data={2}</result>\n",
       this.id,match.Groups[1].ToString(),match.Groups[2].ToString());
@@ -223,7 +227,9 @@ if(this.State==OnlineClientState.LoggedIn) {
       "<result>nack recipient=(\\d+) data=(.*)<\\/result>");
     if(match.Success) {
 if(this.State==OnlineClientState.LoggedIn) {
-    OnlineClient cl=this.clients.Find(int.Parse(match.Groups[1].ToString()));
+    int recipient;
+    OnlineClient cl=int.TryParse(match.Groups[1].ToString(),out recipient) ?
+      this.clients.Find(recipient) : null;
     if(cl!=null) {
       cl.PostMessage("<result>nack sender={0} recipient={1} data={2}</result>\n",
       this.id,match.Groups[1].ToString(),match.Groups[2].ToString());
@@ -342,6 +348,10 @@ Console.WriteLine(message);
 Console.WriteLine(ex.StackTrace);
             } catch(DataTooBigException) {
                 Console.WriteLine("Data packet was too big, closing");
+            } catch(System.IO.IOException) {
+                Console.WriteLine("Already closed [IOException]");
+            } catch(DecoderFallbackException) {
+                Console.WriteLine("Data was not valid UTF-8, closing");
             } finally {
     Console.WriteLine("Closing connection {0}",this.id);
     this.Disconnect();

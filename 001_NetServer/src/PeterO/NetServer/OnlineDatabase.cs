@@ -39,11 +39,12 @@ this.database.Open();
         }
 
         public void ExecuteNonQuery(string query, params object[] args) {
-            OleDbCommand cmd=new OleDbCommand(query,
-                                              this.database);
-            AddParameters(cmd, args);
-            Console.WriteLine(cmd.CommandText);
-            cmd.ExecuteNonQuery();
+            using(OleDbCommand cmd=new OleDbCommand(query,
+                                              this.database)) {
+                AddParameters(cmd, args);
+                Console.WriteLine(cmd.CommandText);
+                cmd.ExecuteNonQuery();
+            }
         }
 
         public Dictionary<string, object> QueryGetResult(string query, params object[] args) {
