@@ -55,21 +55,17 @@ private static readonly int MaxDataSize=60000;
 
         public OnlineClientState State {
             get {
-                OnlineClientState st;
                 lock(this.syncRoot) {
-                    st = this.state;
+                    return this.state;
                 }
-                return st;
             }
         }
 
         public int ID {
             get {
-                int st;
                 lock(this.syncRoot) {
-                    st = this.id;
+                    return this.id;
                 }
-                return st;
             }
         }
 

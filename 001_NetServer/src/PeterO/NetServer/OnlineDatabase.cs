@@ -56,8 +56,8 @@ this.database.Open();
                     reader.Read();
                     Dictionary<string, object> dictionary = new Dictionary<string, object>();
                     for(int i = 0;i < reader.FieldCount;i++) {
-                        string ind=reader.GetName(i);
-                        dictionary[ind]=reader[i];
+                        string name=reader.GetName(i);
+                        dictionary[name]=reader[i];
                     }
                     return dictionary;
                 }
@@ -72,8 +72,8 @@ this.database.Open();
                     while(reader.Read()) {
                         Dictionary<string, object> dictionary = new Dictionary<string, object>();
                         for(int i = 0;i < reader.FieldCount;i++) {
-                            string ind=reader.GetName(i);
-                            dictionary[ind]=reader[i];
+                            string name=reader.GetName(i);
+                            dictionary[name]=reader[i];
                         }
                         list.Add(dictionary);
                     }
