@@ -398,8 +398,8 @@ namespace NetServer
 		public static string HashKey(string data)
 		{
             byte[] key = Encoding.UTF8.GetBytes(data);
-            SHA256Managed haveger = new SHA256Managed();
-			byte[] hash = haveger.ComputeHash(key);
+            SHA256Managed sha = new SHA256Managed();
+			byte[] hash = sha.ComputeHash(key);
 			StringBuilder builder = new StringBuilder();
 			for(int i = 0; i < hash.Length; ++i)
 			{
@@ -411,15 +411,15 @@ namespace NetServer
 		static string ReadLine(Stream stream)
 		{
             List<byte> buf = new List<byte>();
-			int limit = 0;
+			int totalSize = 0;
 			while(true)
 			{
 				int value = stream.ReadByte();
 				if(value == -1 || value == '\n')
 					break;
 				buf.Add((byte)value);
-				++limit;
-				if(limit > MaxDataSize)
+				++totalSize;
+				if(totalSize > MaxDataSize)
 				{
 					throw new DataTooBigException("The maximum size limit of a single data packet was reached.");
 				}
