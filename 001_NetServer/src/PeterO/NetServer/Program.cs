@@ -16,10 +16,10 @@ namespace PeterO.NetServer {
 if(!File.Exists("test.mdb")) {
 CreateTest();
 }
-OleDbConnectionStringBuilder oodb=new OleDbConnectionStringBuilder();
-oodb.Add("Provider","Microsoft.Jet.Oledb.4.0");
-oodb.Add("Data Source","test.mdb");
-using(OleDbConnection odb=new OleDbConnection(oodb.ToString())) {
+OleDbConnectionStringBuilder builder=new OleDbConnectionStringBuilder();
+builder.Add("Provider","Microsoft.Jet.Oledb.4.0");
+builder.Add("Data Source","test.mdb");
+using(OleDbConnection odb=new OleDbConnection(builder.ToString())) {
 odb.Open();
 OleDbCommand ocmd=new OleDbCommand("DELETE * FROM online_users",odb);
 ocmd.ExecuteNonQuery();
@@ -30,7 +30,7 @@ ocmd.ExecuteNonQuery();
                         if(listener.Pending()) {
                             Console.WriteLine("Creating client");
                             OnlineClient client = new OnlineClient(
-                               listener.AcceptTcpClient(),oodb.ToString(),clients);
+                               listener.AcceptTcpClient(),builder.ToString(),clients);
                             client.Start();
                             clients.Add(client);
                         } else {
@@ -49,12 +49,12 @@ ocmd.ExecuteNonQuery();
         }
 
         private static void CreateTest() {
-OleDbConnectionStringBuilder oodb=new OleDbConnectionStringBuilder();
+OleDbConnectionStringBuilder builder=new OleDbConnectionStringBuilder();
 File.Delete("test.mdb");
 File.Copy("blank.mdb","test.mdb");
-oodb.Add("Provider","Microsoft.Jet.Oledb.4.0");
-oodb.Add("Data Source","test.mdb");
-using(OleDbConnection odb=new OleDbConnection(oodb.ToString())) {
+builder.Add("Provider","Microsoft.Jet.Oledb.4.0");
+builder.Add("Data Source","test.mdb");
+using(OleDbConnection odb=new OleDbConnection(builder.ToString())) {
 odb.Open();
 OleDbCommand ocmd=new OleDbCommand("CREATE TABLE online_users (\r\n"+
 "  id int,\r\n  chara_id int,\r\n  login_dat int,\r\n  PRIMARY KEY (id),\r\n"+
