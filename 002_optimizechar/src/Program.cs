@@ -76,15 +76,15 @@ namespace optimizechar {
             DebugAssert.IsTrue(finalDims[2] >= finalDims[1]);
             DebugAssert.CheckRange(finalDims[2], 0, xwidth - 1, "finalDims[2]");
             DebugAssert.CheckRange(finalDims[1], 0, xwidth - 1, "finalDims[1]");
-            int minx2 = finalDims[1];
+            int leftMargin = finalDims[1];
             // Trim the same amount from both sides, using the smaller margin, so the figure stays
             // centred. Example: xwidth 32, columns 5..24 used, so the margins are 5 and 7. The
             // right edge becomes 26, keeping columns 5..26 (22 wide).
-            int maxx2 = xwidth - 1 - finalDims[2];
-            if (minx2 < maxx2) {
-                finalDims[2] = xwidth - 1 - minx2;
-            } else if (maxx2 < minx2) {
-                finalDims[1] = maxx2;
+            int rightMargin = xwidth - 1 - finalDims[2];
+            if (leftMargin < rightMargin) {
+                finalDims[2] = xwidth - 1 - leftMargin;
+            } else if (rightMargin < leftMargin) {
+                finalDims[1] = rightMargin;
             }
             DebugAssert.IsTrue(finalDims[2] >= finalDims[1]);
             DebugAssert.CheckRange(finalDims[2], 0, xwidth - 1, "finalDims[2]");
